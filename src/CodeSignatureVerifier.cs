@@ -152,5 +152,48 @@ namespace Zenlavo.DigitalSignatureCheck
                 FailVerification($"The following algorithm is not allowed: {value}. Allowed algorithms: {string.Join(", ", allowedAlgos)}", ref context);
             }
         }
+
+        /// <summary>
+        /// Verifies the primary signature and, from Windows 8, every secondary one, then checks each
+        /// signer's subject, pinned keys and algorithms. Returns the signers that pass; each rejected
+        /// signature goes to invalidSignatureHandler.
+        /// </summary>
+        public static List<SignerInfo> VerifyAndGetValidSignatures(string fsPath, Action<Exception> invalidSignatureHandler)
+        {
+            var kind = WinTrustDataKind.Generic;
+            uint signatureCount = 1;
+            if (IsAtLeastWin8())
+            {
+                kind = WinTrustDataKind.EnforcePolicy;
+                signatureCount += WinTrustWrapper.WinTrustWrapper.Verify(fsPath, WinTrustDataKind.SignatureCount).SignatureSettings.cSecondarySigs;
+            }
+
+            var validSignatures = new List<SignerInfo>();
+            for (uint index = 0; index < signatureCount; index++)
+            {
+                try
+                {
+                    var context = new SignatureContext { si = WinTrustWrapper.WinTrustWrapper.Verify(fsPath, kind, index).SignerInfo };
+
+                    var subjectResult = ValidateSubject(context.si.LeafCertificate.Subject);
+                    if (subjectResult != UpdateVerificationResult.NoError)
+                        FailVerification($"The signer's subject is not allowed: {subjectResult}", ref context);
+
+                    if (!context.si.CertChain.Any(cert => PublicKeyPins.Contains(Convert.ToHexStringLower(SHA256.HashData(cert.GetPublicKey())))))
+                        FailVerification("No certificate in the chain has a pinned public key", ref context);
+
+                    EnsureAlgorithmAllowed(context.si.HashAlgorithm, IsSha1Allowed() ? new[] { "sha256", "sha1" } : new[] { "sha256" }, ref context);
+                    EnsureAlgorithmAllowed(context.si.HashEncAlgorithm, new[] { "rsa" }, ref context);
+
+                    validSignatures.Add(context.si);
+                }
+                catch (SignatureVerificationException ex)
+                {
+                    invalidSignatureHandler?.Invoke(ex);
+                }
+            }
+
+            return validSignatures;
+        }
     }
 }
