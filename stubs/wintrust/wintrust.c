@@ -293,10 +293,10 @@ uint32_t WinVerifyTrust(void *hwnd, void *pgActionID, WINTRUST_DATA *data)
     STATE *st = data->hWVTStateData;
     if (data->dwStateAction == WTD_STATEACTION_CLOSE)
     {
-        for (uint32_t i = 0; st && i < st->signer.csCertChain; i++)
-            OPENSSL_free(st->contexts[i].pbCertEncoded);
         if (st)
         {
+            for (uint32_t i = 0; i < st->signer.csCertChain; i++)
+                OPENSSL_free(st->contexts[i].pbCertEncoded);
             free(st->certs);
             free(st->contexts);
             free(st);
