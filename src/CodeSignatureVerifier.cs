@@ -60,9 +60,9 @@ namespace Zenlavo.DigitalSignatureCheck
                 return UpdateVerificationResult.SubjectContainsInvalidCharacter;
 
             var subjectDict = new Dictionary<string, string>();
-            var subjectEthryPath = subject.Split(',');
+            var subjectEntries = subject.Split(',');
 
-            foreach (var entry in subjectEthryPath)
+            foreach (var entry in subjectEntries)
             {
                 var keyValuePair = entry.Split('=');
 
