@@ -54,9 +54,6 @@ namespace Zenlavo.DigitalSignatureCheck.WinTrustWrapper
 
                 try
                 {
-                    var INVALID_HANDLE_VALUE = WinApi.INVALID_HANDLE_VALUE;
-                    var ActionGenericVerifyV2 = WinApi.ActionGenericVerifyV2;
-
                     // Revocation is checked for every certificate in the chain.
                     // WTD_DISABLE_MD2_MD4 is only recognised from Windows 7 SP1, so older systems
                     // get no such flag. STATEACTION_VERIFY keeps hWVTStateData open for
