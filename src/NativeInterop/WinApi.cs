@@ -195,11 +195,8 @@ namespace Zenlavo.DigitalSignatureCheck.NativeInterop
             public CRYPT_ALGORITHM_IDENTIFIER HashEncryptionAlgorithm;
         }
 
-        /// <summary>
-        /// CERT_CONTEXT
-        /// </summary>
         [StructLayout(LayoutKind.Sequential)]
-        public struct CRYPT_CERT_CONTEXT
+        public struct CERT_CONTEXT
         {
             public uint dwCertEncodingType;
             public IntPtr pbCertEncoded;

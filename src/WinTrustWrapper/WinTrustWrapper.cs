@@ -182,9 +182,9 @@ namespace Zenlavo.DigitalSignatureCheck.WinTrustWrapper
                 cryptProviderSigner.csCertChain)
                 .Select(nativeCert =>
                 {
-                    var certContext = (CRYPT_CERT_CONTEXT)Marshal.PtrToStructure(
+                    var certContext = (CERT_CONTEXT)Marshal.PtrToStructure(
                         nativeCert.pCert,
-                        typeof(CRYPT_CERT_CONTEXT));
+                        typeof(CERT_CONTEXT));
 
                     // Copies the encoded bytes so the certificates outlive the native state that
                     // is closed after Verify.
